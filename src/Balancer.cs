@@ -75,7 +75,7 @@ namespace BalancingPlugin
                 long amountDiff = amountToFillTo - (long)targetStorageUnit.UsedSpace;
                 // The gap is expressed as a fraction of this disk's capacity and is negative when
                 // the disk holds too much. For example, a 50 GB gap on a 500 GB disk gives 0.1.
-                double amountFileRatio = (double)amountDiff / targetStorageUnit.TotalSize;
+                double amountFillRatio = (double)amountDiff / targetStorageUnit.TotalSize;
 
                 // Add Unprotected
                 if (settings.EqualizeUnprotected && Math.Abs(amountDiff) > 10) // If there's more than 10 bytes to move...
@@ -84,7 +84,7 @@ namespace BalancingPlugin
                     // plus the gap. For example, 0.3 + 0.1 asks for 0.4. Only the upper bound is
                     // capped; a negative result is passed through unchanged.
                     double modifier = (double)targetStorageUnit.UnprotectedPooledFiles / targetStorageUnit.TotalSize;
-                    modifier += amountFileRatio;
+                    modifier += amountFillRatio;
 
                     if (modifier > settings.OverfillLimit)
                         modifier = settings.OverfillLimit;
@@ -97,11 +97,11 @@ namespace BalancingPlugin
                 amountDiff = amountToFillTo - (long)targetStorageUnit.UsedSpace; // Recalculate, maybe unnecessary
                 // The gap is read again from UsedSpace after the unprotected step, so the
                 // protected step sees the disk's state at that point.
-                amountFileRatio = (double)amountDiff / targetStorageUnit.TotalSize;
+                amountFillRatio = (double)amountDiff / targetStorageUnit.TotalSize;
                 if (settings.EqualizeProtected && Math.Abs(amountDiff) > 10) // If there's more than 10 bytes to move...
                 {
                     double modifier = (double)targetStorageUnit.ProtectedPooledFiles / targetStorageUnit.TotalSize;
-                    modifier += amountFileRatio;
+                    modifier += amountFillRatio;
 
                     if (modifier > settings.OverfillLimit)
                         modifier = settings.OverfillLimit;
@@ -136,13 +136,13 @@ namespace BalancingPlugin
                 // A positive difference means this disk has more free space than average, so it
                 // should receive data. For example, 300 GB free against a 200 GB target gives +100
                 // GB, which is +0.2 on a 500 GB disk.
-                double amountFileRatio = (double)amountDiff / targetStorageUnit.TotalSize;
+                double amountFillRatio = (double)amountDiff / targetStorageUnit.TotalSize;
 
                 // Add Unprotected
                 if (settings.EqualizeUnprotected && Math.Abs(amountDiff) > 10) // If there's more than 10 bytes to move...
                 {
                     double modifier = (double)targetStorageUnit.UnprotectedPooledFiles / targetStorageUnit.TotalSize;
-                    modifier += amountFileRatio;
+                    modifier += amountFillRatio;
 
                     if (modifier > settings.OverfillLimit)
                         modifier = settings.OverfillLimit;
@@ -153,11 +153,11 @@ namespace BalancingPlugin
 
                 // Add Protected
                 amountDiff = (long)targetStorageUnit.FreeSpace - amountToFillTo; // Recalculate, maybe unnecessary
-                amountFileRatio = (double)amountDiff / targetStorageUnit.TotalSize;
+                amountFillRatio = (double)amountDiff / targetStorageUnit.TotalSize;
                 if (settings.EqualizeProtected && Math.Abs(amountDiff) > 10) // If there's more than 10 bytes to move...
                 {
                     double modifier = (double)targetStorageUnit.ProtectedPooledFiles / targetStorageUnit.TotalSize;
-                    modifier += amountFileRatio;
+                    modifier += amountFillRatio;
 
                     if (modifier > settings.OverfillLimit)
                         modifier = settings.OverfillLimit;
@@ -196,14 +196,14 @@ namespace BalancingPlugin
                 // 0.2 against a pool at 0.4 gives +0.2. Unlike the other modes, there is no
                 // minimum-difference check, so MoveFiles runs for every disk whenever the file
                 // type is enabled.
-                double amountFileRatio = amountToFillTo - targetFull;
+                double amountFillRatio = amountToFillTo - targetFull;
 
 
                 // Add Unprotected
                 if (settings.EqualizeUnprotected)
                 {
                     double modifier = (double)targetStorageUnit.UnprotectedPooledFiles / targetStorageUnit.TotalSize;
-                    modifier += amountFileRatio;
+                    modifier += amountFillRatio;
 
                     if (modifier > settings.OverfillLimit)
                         modifier = settings.OverfillLimit;
@@ -214,11 +214,11 @@ namespace BalancingPlugin
 
                 // Add Protected
                 targetFull = targetStorageUnit.UsedSpace / (double)targetStorageUnit.TotalSize;
-                amountFileRatio = amountToFillTo - targetFull; // Recalculate, maybe unnecessary
+                amountFillRatio = amountToFillTo - targetFull; // Recalculate, maybe unnecessary
                 if (settings.EqualizeProtected)
                 {
                     double modifier = (double)targetStorageUnit.ProtectedPooledFiles / targetStorageUnit.TotalSize;
-                    modifier += amountFileRatio;
+                    modifier += amountFillRatio;
 
                     if (modifier > settings.OverfillLimit)
                         modifier = settings.OverfillLimit;
